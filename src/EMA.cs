@@ -52,3 +52,24 @@ namespace NinjaTrader.NinjaScript.Indicators
 		#endregion
 	}
 }
+
+#region NinjaScript generated code. Neither change nor remove.
+
+namespace NinjaTrader.NinjaScript.Indicators
+{
+	public partial class Indicator : NinjaTrader.Gui.NinjaScript.IndicatorRenderBase
+	{
+		private EMA[] cacheEMA;
+
+		public EMA EMA(int period)
+		{
+			if (cacheEMA != null)
+				foreach (EMA cached in cacheEMA)
+					if (cached.Period == period && cached.Input == Input)
+						return cached;
+			return CacheIndicator<EMA>(new EMA(){ Period = period }, Input, ref cacheEMA);
+		}
+	}
+}
+
+#endregion

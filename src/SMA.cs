@@ -79,3 +79,24 @@ namespace NinjaTrader.NinjaScript.Indicators
 		#endregion
 	}
 }
+
+#region NinjaScript generated code. Neither change nor remove.
+
+namespace NinjaTrader.NinjaScript.Indicators
+{
+	public partial class Indicator : NinjaTrader.Gui.NinjaScript.IndicatorRenderBase
+	{
+		private SMA[] cacheSMA;
+
+		public SMA SMA(int period)
+		{
+			if (cacheSMA != null)
+				foreach (SMA cached in cacheSMA)
+					if (cached.Period == period && cached.Input == Input)
+						return cached;
+			return CacheIndicator<SMA>(new SMA(){ Period = period }, Input, ref cacheSMA);
+		}
+	}
+}
+
+#endregion

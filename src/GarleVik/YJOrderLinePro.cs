@@ -326,8 +326,8 @@ namespace NinjaTrader.NinjaScript.Indicators.GarleVik
                 ShadedZoneWidth = 250;
                 ShadedZoneXOffset = 500;
 
-                ProfitZoneBrush = new SolidColorBrush(System.Windows.Media.Color.FromArgb(40, 0, 128, 0));
-                LossZoneBrush = new SolidColorBrush(System.Windows.Media.Color.FromArgb(40, 139, 0, 0));
+                ProfitZoneBrush = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(40, 0, 128, 0));
+                LossZoneBrush = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(40, 139, 0, 0));
 
                 DisplayTicks = false;
                 DisplayCurrency = true;

@@ -67,6 +67,12 @@ namespace NinjaTrader.NinjaScript.Indicators.GarleVik
 			Local,
 			WebSocket
 		}
+
+		public enum TxMode
+		{
+			Transmitir,
+			Recibir
+		}
 		
 		#region [01] PROPIEDADES: LICENCIA
 		[NinjaScriptProperty]
