@@ -392,8 +392,8 @@ namespace NinjaTrader.NinjaScript.Indicators.GarleVik
 
         private static SharpDX.Color4 FromWpf(System.Windows.Media.Brush brush)
         {
-            // Only solid brushes are converted. Alpha comes from the brush Opacity, not the
-            // color's A channel. Any other brush type becomes opaque white.
+            // Only solid brushes are converted. Alpha is the color's A channel times the brush
+            // Opacity. Any other brush type becomes opaque white.
             var scb = brush as SolidColorBrush;
             if (scb != null)
             {
@@ -401,7 +401,7 @@ namespace NinjaTrader.NinjaScript.Indicators.GarleVik
                     scb.Color.R / 255f,
                     scb.Color.G / 255f,
                     scb.Color.B / 255f,
-                    (float)scb.Opacity
+                    scb.Color.A / 255f * (float)scb.Opacity
                 );
             }
             return new SharpDX.Color4(1f, 1f, 1f, 1f);

@@ -502,11 +502,12 @@ namespace NinjaTrader.NinjaScript.Indicators.GarleVik
                 // never clear the stored risk.
                 if (position == null) return;
 
-                // Only Accepted and Submitted orders count as working, so orders in other states
-                // are neither labelled nor used for stop or target selection.
+                // Only Accepted, Submitted and Working orders count as working, so orders in other
+                // states are neither labelled nor used for stop or target selection.
                 var workingOrders = currentAccount.Orders
                     .Where(o => o.Instrument == Instrument &&
-                               (o.OrderState == OrderState.Accepted || o.OrderState == OrderState.Submitted))
+                               (o.OrderState == OrderState.Accepted || o.OrderState == OrderState.Submitted ||
+                                o.OrderState == OrderState.Working))
                     .ToList();
 
                 Order stopOrder = null;
@@ -565,10 +566,9 @@ namespace NinjaTrader.NinjaScript.Indicators.GarleVik
                     }
                 }
 
-                // A short would be closed by buying at the ask, but the code values a short at the
-                // bid and a long at the ask; both fall back to the last close when quotes are
-                // unavailable.
-                double currentPrice = position.MarketPosition == MarketPosition.Short ? SafeGetCurrentBid() : SafeGetCurrentAsk();
+                // A short would be closed by buying at the ask and a long by selling at the bid;
+                // both fall back to the last close when quotes are unavailable.
+                double currentPrice = position.MarketPosition == MarketPosition.Short ? SafeGetCurrentAsk() : SafeGetCurrentBid();
 
                 if (ShadeZones && entryBarIndexes.ContainsKey(positionKey))
                 {
