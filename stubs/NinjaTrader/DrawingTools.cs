@@ -57,7 +57,7 @@ namespace NinjaTrader.NinjaScript.DrawingTools
         public int Displacement { get; internal set; }
     }
 
-    public class ArrowUp : DrawingTool
+    public abstract class Arrow : DrawingTool
     {
         public bool IsAutoScale { get; internal set; }
         public DateTime Time { get; internal set; }
@@ -65,12 +65,12 @@ namespace NinjaTrader.NinjaScript.DrawingTools
         public Brush Brush { get; internal set; }
     }
 
-    public class ArrowDown : DrawingTool
+    public class ArrowUp : Arrow
     {
-        public bool IsAutoScale { get; internal set; }
-        public DateTime Time { get; internal set; }
-        public double Price { get; internal set; }
-        public Brush Brush { get; internal set; }
+    }
+
+    public class ArrowDown : Arrow
+    {
     }
 
     public static class Draw
