@@ -80,6 +80,12 @@ public class JournalTests
         return Convert.ToDouble(trade[key]);
     }
 
+    /// <summary>Quantity, entry price, exit price, P&L and fee.</summary>
+    static double[] Figures(Dictionary<string, object> trade)
+    {
+        return new[] { "quantity", "entryPrice", "exitPrice", "pnl", "fee" }.Select(key => Number(trade, key)).ToArray();
+    }
+
     static long Millis(int minute)
     {
         return new DateTimeOffset(T0.AddMinutes(minute)).ToUnixTimeMilliseconds();
@@ -141,8 +147,8 @@ public class JournalTests
 
         List<Dictionary<string, object>> trades = Posts(account, 2).Select(Trade).OrderBy(t => Number(t, "quantity")).ToList();
         Assert.Equal(2, trades.Count);
-        Assert.Equal(new[] { 1.0, 100, 102, 98, 2 }, new[] { Number(trades[0], "quantity"), Number(trades[0], "entryPrice"), Number(trades[0], "exitPrice"), Number(trades[0], "pnl"), Number(trades[0], "fee") });
-        Assert.Equal(new[] { 2.0, 100, 99, -104, 4 }, new[] { Number(trades[1], "quantity"), Number(trades[1], "entryPrice"), Number(trades[1], "exitPrice"), Number(trades[1], "pnl"), Number(trades[1], "fee") });
+        Assert.Equal(new[] { 1.0, 100, 102, 98, 2 }, Figures(trades[0]));
+        Assert.Equal(new[] { 2.0, 100, 99, -104, 4 }, Figures(trades[1]));
     }
 
     [Fact]
@@ -158,9 +164,9 @@ public class JournalTests
         List<Dictionary<string, object>> trades = Posts(account, 2).Select(Trade).OrderBy(t => (string)t["direction"]).ToList();
         Assert.Equal(2, trades.Count);
         Assert.Equal("long", trades[0]["direction"]);
-        Assert.Equal(new[] { 2.0, 100, 98, -204, 4 }, new[] { Number(trades[0], "quantity"), Number(trades[0], "entryPrice"), Number(trades[0], "exitPrice"), Number(trades[0], "pnl"), Number(trades[0], "fee") });
+        Assert.Equal(new[] { 2.0, 100, 98, -204, 4 }, Figures(trades[0]));
         Assert.Equal("short", trades[1]["direction"]);
-        Assert.Equal(new[] { 1.0, 98, 97, 48, 2 }, new[] { Number(trades[1], "quantity"), Number(trades[1], "entryPrice"), Number(trades[1], "exitPrice"), Number(trades[1], "pnl"), Number(trades[1], "fee") });
+        Assert.Equal(new[] { 1.0, 98, 97, 48, 2 }, Figures(trades[1]));
         Assert.Equal(Millis(1), Convert.ToInt64(trades[1]["entryTime"]));
     }
 
