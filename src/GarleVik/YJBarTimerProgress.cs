@@ -263,11 +263,12 @@ namespace NinjaTrader.NinjaScript.Indicators.GarleVik
         {
             if (BarsPeriod.BarsPeriodType == BarsPeriodType.Minute)
             {
-                // Minute bars are aligned within the current hour, with seconds dropped. For
-                // example, 5-minute bars at 10:17:42 give 10:15:00.
+                // Minute bars are aligned within the current day, with seconds dropped. For
+                // example, 5-minute bars at 10:17:42 give 10:15:00 and 120-minute bars 10:00:00.
+                int minuteOfDay = ((now.Hour * 60 + now.Minute) / BarsPeriod.Value) * BarsPeriod.Value;
                 return new DateTime(
-                    now.Year, now.Month, now.Day, now.Hour,
-                    (now.Minute / BarsPeriod.Value) * BarsPeriod.Value,
+                    now.Year, now.Month, now.Day, minuteOfDay / 60,
+                    minuteOfDay % 60,
                     0, now.Kind
                 );
             }

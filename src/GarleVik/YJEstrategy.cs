@@ -130,8 +130,9 @@ namespace NinjaTrader.NinjaScript.Indicators.GarleVik
                 startTime3Hms = ParseTimeToHms(StartTime3Str);
                 endTime3Hms   = ParseTimeToHms(EndTime3Str);
 
-                // This can be null; OnBarUpdate then returns before drawing any zone.
-                chartTimeZone = Bars?.TradingHours?.TimeZoneInfo;
+                // Bar times are in the platform's display time zone, not in the instrument's
+                // trading-hours zone. If it is null, OnBarUpdate returns before drawing.
+                chartTimeZone = Core.Globals.GeneralOptions?.TimeZoneInfo;
 
                 // The zone states must be cleared here, after they are created above, so each
                 // starts inactive with the hi/lo sentinels set.
@@ -156,9 +157,9 @@ namespace NinjaTrader.NinjaScript.Indicators.GarleVik
             if (CurrentBar < 1) return;
             if (chartTimeZone == null) return;
 
-            // Time[0] is in the chart's time zone. It is converted to UTC and then shifted by
-            // UtcOffset, so windows are compared in that offset's clock. For example, 14:30 UTC
-            // with an offset of -5 gives 09:30.
+            // Time[0] is in the platform's display time zone. It is converted to UTC and then
+            // shifted by UtcOffset, so windows are compared in that offset's clock. For example,
+            // 14:30 UTC with an offset of -5 gives 09:30.
             DateTime barTimeUtc = TimeZoneInfo.ConvertTimeToUtc(Time[0], chartTimeZone);
             DateTime nowDT = barTimeUtc.AddHours(UtcOffset);
 
@@ -346,6 +347,13 @@ namespace NinjaTrader.NinjaScript.Indicators.GarleVik
                 hh, mm, ss, DateTimeKind.Unspecified);
         }
 
+        private DateTime ChartTime(DateTime offsetDT)
+        {
+            // The inverse of the shift in OnBarUpdate: back to UTC, then into the chart's zone.
+            return TimeZoneInfo.ConvertTimeFromUtc(
+                DateTime.SpecifyKind(offsetDT.AddHours(-UtcOffset), DateTimeKind.Utc), chartTimeZone);
+        }
+
         private string RectTag(int zoneIdx, DateTime anchorDate)
         {
             // The tag is keyed by zone and anchor day. Redraws in one session replace the same
@@ -364,6 +372,10 @@ namespace NinjaTrader.NinjaScript.Indicators.GarleVik
             // The sentinels mean no bar has set the range yet.
             if (rs.hi == double.MinValue || rs.lo == double.MaxValue) return;
 
+            // The range times are in the offset's clock; the chart's time axis is in chartTimeZone.
+            DateTime startDT = ChartTime(rs.startDT);
+            rightTime = ChartTime(rightTime);
+
             Brush bg = (i == 0) ? Zone1Brush : (i == 1) ? Zone2Brush : Zone3Brush;
             Brush border = (i == 0) ? Zone1Outline : (i == 1) ? Zone2Outline : Zone3Outline;
 
@@ -371,7 +383,7 @@ namespace NinjaTrader.NinjaScript.Indicators.GarleVik
                 this,
                 RectTag(i, rs.anchorDate),
                 false,
-                rs.startDT, rs.hi,
+                startDT, rs.hi,
                 rightTime, rs.lo,
                 bg, border,
                 Opacity
@@ -384,9 +396,9 @@ namespace NinjaTrader.NinjaScript.Indicators.GarleVik
 
             // The label goes at the time midpoint of the box. If the right edge is not after the
             // start, the label is placed at the start.
-            DateTime mid = (rightTime > rs.startDT)
-                ? rs.startDT + TimeSpan.FromTicks((rightTime - rs.startDT).Ticks / 2)
-                : rs.startDT;
+            DateTime mid = (rightTime > startDT)
+                ? startDT + TimeSpan.FromTicks((rightTime - startDT).Ticks / 2)
+                : startDT;
 
             double price = (rs.hi + rs.lo) * 0.5;
 

@@ -253,8 +253,9 @@ namespace NinjaTrader.NinjaScript.Indicators.GarleVik
                 if (string.IsNullOrWhiteSpace(s)) return Brushes.Transparent;
 
                 // The "#" is stripped so that both "#AARRGGBB" and "AARRGGBB" take the 8-character
-                // path.
-                s = s.Trim().Replace("#", "");
+                // path. The converter below gets the text with its "#", which it needs for hex.
+                string trimmed = s.Trim();
+                s = trimmed.Replace("#", "");
 
                 // AARRGGBB
                 if (s.Length == 8)
@@ -272,9 +273,9 @@ namespace NinjaTrader.NinjaScript.Indicators.GarleVik
 
                 // Otros formatos (p. ej. nombres de color)
                 var conv = new System.Windows.Media.BrushConverter();
-                // Anything else goes through BrushConverter, such as named colours or 6-digit hex.
+                // Anything else goes through BrushConverter, such as named colours or "#RRGGBB".
                 // Any exception from here falls through to Transparent.
-                if (conv.ConvertFromString(s) is Brush parsed)
+                if (conv.ConvertFromString(trimmed) is Brush parsed)
                 {
                     var clone = parsed.Clone();
                     clone.Freeze();

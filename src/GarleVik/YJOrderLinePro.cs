@@ -65,8 +65,8 @@ namespace NinjaTrader.NinjaScript.Indicators.GarleVik
         private System.Windows.Media.Brush lastProfitZoneBrush;
         private System.Windows.Media.Brush lastLossZoneBrush;
 
-        private static readonly HashSet<OrderType> StopOrderTypes = new HashSet<OrderType> { OrderType.StopMarket, OrderType.StopLimit, OrderType.MIT };
-        private static readonly HashSet<OrderType> TargetOrderTypes = new HashSet<OrderType> { OrderType.Limit };
+        private static readonly HashSet<OrderType> StopOrderTypes = new HashSet<OrderType> { OrderType.StopMarket, OrderType.StopLimit };
+        private static readonly HashSet<OrderType> TargetOrderTypes = new HashSet<OrderType> { OrderType.Limit, OrderType.MIT };
         private static readonly CultureInfo UsCulture = new CultureInfo("en-US");
 
         public enum RRDisplayMode
@@ -541,8 +541,8 @@ namespace NinjaTrader.NinjaScript.Indicators.GarleVik
 
                         if (targetOrder == null && TargetOrderTypes.Contains(order.OrderType))
                         {
-                            if (position.MarketPosition == MarketPosition.Long && order.LimitPrice >= position.AveragePrice ||
-                                position.MarketPosition == MarketPosition.Short && order.LimitPrice <= position.AveragePrice)
+                            if (position.MarketPosition == MarketPosition.Long && GetOrderPrice(order) >= position.AveragePrice ||
+                                position.MarketPosition == MarketPosition.Short && GetOrderPrice(order) <= position.AveragePrice)
                             {
                                 targetOrder = order;
                             }
@@ -597,7 +597,7 @@ namespace NinjaTrader.NinjaScript.Indicators.GarleVik
                     {
                         // Classic ratio, for example entry 100, stop 98 and target 106 gives 6 / 2
                         // = 3.00.
-                        rrRatio = Math.Abs(targetOrder.LimitPrice - position.AveragePrice) / riskDistance;
+                        rrRatio = Math.Abs(GetOrderPrice(targetOrder) - position.AveragePrice) / riskDistance;
                     }
 
                     if (!UseLiveRR)
@@ -747,7 +747,7 @@ namespace NinjaTrader.NinjaScript.Indicators.GarleVik
 
             if (targetOrder != null)
             {
-                var yTarget = chartScale.GetYByValue(targetOrder.LimitPrice);
+                var yTarget = chartScale.GetYByValue(GetOrderPrice(targetOrder));
                 RectangleF rectProfit = new RectangleF(xStart, Math.Min(yEntry, yTarget), zoneWidth, Math.Abs(yEntry - yTarget));
                 RenderTarget.FillRectangle(rectProfit, profitZoneBrushDx);
             }
@@ -1047,7 +1047,8 @@ namespace NinjaTrader.NinjaScript.Indicators.GarleVik
         {
             if (order == null) return 0;
             if (StopOrderTypes.Contains(order.OrderType)) return order.StopPrice;
-            if (TargetOrderTypes.Contains(order.OrderType)) return order.LimitPrice;
+            // A market-if-touched order is triggered at its stop price.
+            if (TargetOrderTypes.Contains(order.OrderType)) return order.OrderType == OrderType.MIT ? order.StopPrice : order.LimitPrice;
             return 0;
         }
 
@@ -1138,7 +1139,8 @@ namespace NinjaTrader.NinjaScript.Indicators.GarleVik
 
         private void ForceRefresh()
         {
-            try { ChartControl?.InvalidateVisual(); }
+            // Account and bar events arrive on other threads, so the repaint goes to the chart's thread.
+            try { ChartControl?.Dispatcher.InvokeAsync(() => ChartControl?.InvalidateVisual()); }
             catch { }
         }
     }

@@ -699,6 +699,9 @@ namespace NinjaTrader.NinjaScript.Indicators.GarleVik
 					return;
 				}
 
+				// Choosing the WebSocket mode again lifts a session_replaced stop.
+				forceDisconnect = false;
+
 				if (maintainTask == null || maintainTask.IsCompleted)
 				{
 					Log("STARTING WS LOOP", LogLevel.Debug);
@@ -1374,13 +1377,14 @@ namespace NinjaTrader.NinjaScript.Indicators.GarleVik
 						ws = null;
 						wsCts = null;
 
-						isCopyAllowed = false;
-
 						remoteMasterOnline = false;
 						remoteFollowersOnline = false;
 
 						UpdateButtonVisual();
 						UpdateButtonToolTip();
+
+						// After the button update, which allows copying in the WebSocket mode.
+						isCopyAllowed = false;
 
 						Log("WS CLOSED DUE TO SESSION REPLACEMENT", LogLevel.Info);
 					}

@@ -11,6 +11,9 @@ namespace NinjaTrader.Core
 
         public static DateTime Now { get { return DateTime.Now; } }
 
+        /// <summary>The platform's general options; bar times are shown in their time zone.</summary>
+        public static GeneralOptions GeneralOptions { get; } = new GeneralOptions();
+
         /// <summary>The folder where scripts keep their own files.</summary>
         public static string UserDataDir
         {
@@ -27,6 +30,12 @@ namespace NinjaTrader.Core
         {
             get { return directWriteFactory ?? (directWriteFactory = new SharpDX.DirectWrite.Factory()); }
         }
+    }
+
+    public class GeneralOptions
+    {
+        /// <summary>The display time zone: this machine's own, as the platform sets by default.</summary>
+        public TimeZoneInfo TimeZoneInfo { get; set; } = TimeZoneInfo.Local;
     }
 }
 
