@@ -189,7 +189,7 @@ namespace NinjaTrader.NinjaScript.Indicators.GarleVik
 
 		#region VARIABLES: BOTÓN TOGGLE
 		private Button copyButton;
-		private Grid myGrid;
+		private Grid buttonGrid;
 		private string GetSettingsFilePath()
 		{
 			return Path.Combine(Core.Globals.UserDataDir, "YJTradeCopier");
@@ -199,12 +199,12 @@ namespace NinjaTrader.NinjaScript.Indicators.GarleVik
 		{
 			try
 			{
-				if (myGrid == null)
+				if (buttonGrid == null)
 					return;
 
-				string content = myGrid.Margin.Left.ToString(CultureInfo.InvariantCulture)
+				string content = buttonGrid.Margin.Left.ToString(CultureInfo.InvariantCulture)
 					+ "|"
-					+ myGrid.Margin.Top.ToString(CultureInfo.InvariantCulture);
+					+ buttonGrid.Margin.Top.ToString(CultureInfo.InvariantCulture);
 
 				File.WriteAllText(GetSettingsFilePath(), content);
 			}
@@ -233,7 +233,7 @@ namespace NinjaTrader.NinjaScript.Indicators.GarleVik
 
 				// A saved position is clamped to non-negative margins. A missing or malformed file
 				// keeps the default margin.
-				myGrid.Margin = new Thickness(Math.Max(0, left), Math.Max(0, top), 0, 0);
+				buttonGrid.Margin = new Thickness(Math.Max(0, left), Math.Max(0, top), 0, 0);
 			}
 			catch { }
 		}
@@ -404,7 +404,7 @@ namespace NinjaTrader.NinjaScript.Indicators.GarleVik
 					wsConnected = false;
 					wsFailCount = 0;
 					
-					myGrid = new Grid
+					buttonGrid = new Grid
 					{
 						Margin = new Thickness(5),
 						HorizontalAlignment = System.Windows.HorizontalAlignment.Left,
@@ -431,14 +431,14 @@ namespace NinjaTrader.NinjaScript.Indicators.GarleVik
 						dragMoved = false;
 
 						dragStartMouse = e.GetPosition(ChartControl);
-						dragStartMargin = myGrid.Margin;
+						dragStartMargin = buttonGrid.Margin;
 
 						copyButton.CaptureMouse();
 					};
 
 					copyButton.PreviewMouseMove += (s, e) =>
 					{
-						if (!isDragging || copyButton == null || myGrid == null)
+						if (!isDragging || copyButton == null || buttonGrid == null)
 							return;
 
 						var currentMouse = e.GetPosition(ChartControl);
@@ -457,7 +457,7 @@ namespace NinjaTrader.NinjaScript.Indicators.GarleVik
 						double newLeft = Math.Max(0, dragStartMargin.Left + dx);
 						double newTop = Math.Max(0, dragStartMargin.Top + dy);
 
-						myGrid.Margin = new Thickness(newLeft, newTop, 0, 0);
+						buttonGrid.Margin = new Thickness(newLeft, newTop, 0, 0);
 					};
 
 					copyButton.PreviewMouseUp += async (s, e) =>
@@ -500,8 +500,8 @@ namespace NinjaTrader.NinjaScript.Indicators.GarleVik
 						await EnsureWebSocketMatchesButtonMode();
 					};
 
-					myGrid.Children.Add(copyButton);
-		            UserControlCollection.Add(myGrid);
+					buttonGrid.Children.Add(copyButton);
+		            UserControlCollection.Add(buttonGrid);
 
 					UpdateButtonVisual();
 
@@ -547,15 +547,15 @@ namespace NinjaTrader.NinjaScript.Indicators.GarleVik
 
 				try
 				{
-					if (myGrid != null)
+					if (buttonGrid != null)
 					{
 						Dispatcher.InvokeAsync(() =>
 						{
-							UserControlCollection.Remove(myGrid);
-							myGrid.Children.Clear();
+							UserControlCollection.Remove(buttonGrid);
+							buttonGrid.Children.Clear();
 
 							copyButton = null;
-							myGrid = null;
+							buttonGrid = null;
 						});
 					}
 				}
@@ -1534,7 +1534,7 @@ namespace NinjaTrader.NinjaScript.Indicators.GarleVik
 				    if (!TryExtractJsonInt(msg, "qty", out qty) || qty <= 0)
 				        return;
 				
-				    double price = TryExtractJsonDouble(msg, "price");
+				    double price = ExtractJsonDouble(msg, "price");
 				    if (price <= 0 || double.IsNaN(price) || double.IsInfinity(price))
 				        return;
 
@@ -1589,10 +1589,10 @@ namespace NinjaTrader.NinjaScript.Indicators.GarleVik
 				if (remoteQty == int.MinValue)
 					return;
 
-				double slPrice = TryExtractJsonDouble(msg, "sl");
-				double tpPrice = TryExtractJsonDouble(msg, "tp");
-				double entryPrice = TryExtractJsonDouble(msg, "entryPrice");
-				long entryTime = TryExtractJsonLong(msg, "entryTime");
+				double slPrice = ExtractJsonDouble(msg, "sl");
+				double tpPrice = ExtractJsonDouble(msg, "tp");
+				double entryPrice = ExtractJsonDouble(msg, "entryPrice");
+				long entryTime = ExtractJsonLong(msg, "entryTime");
 				object rawBrackets;
 				bool hasBracketsField = TryGetJsonValue(msg, "brackets", out rawBrackets);
 
@@ -2370,18 +2370,18 @@ namespace NinjaTrader.NinjaScript.Indicators.GarleVik
 			// ========================
 			// ACUMULACIÓN REAL
 			// ========================
-			int safeQty = masterQty - effectiveAcc;
+			int diffQty = masterQty - effectiveAcc;
 
-			if (safeQty != 0)
+			if (diffQty != 0)
 			{
 				OrderAction actionAcc;
 
-				if (safeQty > 0)
+				if (diffQty > 0)
 					actionAcc = (effectiveAcc < 0) ? OrderAction.BuyToCover : OrderAction.Buy;
 				else
 					actionAcc = (effectiveAcc > 0) ? OrderAction.Sell : OrderAction.SellShort;
 
-				int qtyAcc = Math.Abs(safeQty);
+				int qtyAcc = Math.Abs(diffQty);
 
 				if (qtyAcc <= 0)
 					return;
@@ -2407,9 +2407,9 @@ namespace NinjaTrader.NinjaScript.Indicators.GarleVik
 					return;
 				}
 
-				if (isEntry && !IsWithinEntryTolerance(entryPrice, safeQty))
+				if (isEntry && !IsWithinEntryTolerance(entryPrice, diffQty))
 				{
-					double currentPrice = GetCurrentExecutionPrice(safeQty);
+					double currentPrice = GetCurrentExecutionPrice(diffQty);
 					double diff = (entryPrice > 0 && currentPrice > 0) ? Math.Abs(currentPrice - entryPrice) : 0;
 
 					Log($"REMOTE ENTRY BLOCKED | Entry={entryPrice} Current={currentPrice} Diff={diff} Tol={EntryTolerance}", LogLevel.Info);
@@ -2422,7 +2422,7 @@ namespace NinjaTrader.NinjaScript.Indicators.GarleVik
 				// GetPendingRemoteSyncQty, so the pending math covers both.
 				string remoteSyncName = isEntry ? "REMOTE_RX" : "REMOTE_RX_CLOSE";
 				string remoteSyncMode = isEntry ? "ENTRY" : "CLOSE/REDUCE";
-				Log($"REMOTE {remoteSyncMode} SUBMIT | Current={liveAcc} Pending={pendingAcc} Effective={effectiveAcc} Desired={masterQty} Diff={safeQty} Qty={qtyAcc} Action={actionAcc}", LogLevel.Info);
+				Log($"REMOTE {remoteSyncMode} SUBMIT | Current={liveAcc} Pending={pendingAcc} Effective={effectiveAcc} Desired={masterQty} Diff={diffQty} Qty={qtyAcc} Action={actionAcc}", LogLevel.Info);
 
 				masterAccount.Submit(new[]
 				{
@@ -2645,13 +2645,13 @@ namespace NinjaTrader.NinjaScript.Indicators.GarleVik
 		        }
 
 		        // ACUMULACIÓN REAL
-		        int safeQty = masterQty - effectiveAcc;
+		        int diffQty = masterQty - effectiveAcc;
 
-		        if (safeQty != 0 && !hasWorkingSyncOrder)
+		        if (diffQty != 0 && !hasWorkingSyncOrder)
 		        {
 		            OrderAction action;
 
-		            if (safeQty > 0)
+		            if (diffQty > 0)
 		                action = (effectiveAcc < 0)
 		                    ? OrderAction.BuyToCover
 		                    : OrderAction.Buy;
@@ -2660,7 +2660,7 @@ namespace NinjaTrader.NinjaScript.Indicators.GarleVik
 		                    ? OrderAction.Sell
 		                    : OrderAction.SellShort;
 
-		            int qtyAcc = Math.Abs(safeQty);
+		            int qtyAcc = Math.Abs(diffQty);
 
 		            if (qtyAcc > 0)
 		            {
@@ -3340,28 +3340,28 @@ namespace NinjaTrader.NinjaScript.Indicators.GarleVik
 			return value;
 		}
 
-		private string ExtractJsonString(string j, string k)
+		private string ExtractJsonString(string json, string key)
 		{
 			object value;
-			if (!TryGetJsonValue(j, k, out value) || value == null)
+			if (!TryGetJsonValue(json, key, out value) || value == null)
 				return "";
 
 			return Convert.ToString(value, CultureInfo.InvariantCulture);
 		}
 
-		private bool TryExtractJsonInt(string j, string k, out int v)
+		private bool TryExtractJsonInt(string json, string key, out int value)
 		{
-			v = 0;
-			object value;
-			return TryGetJsonValue(j, k, out value) &&
-				   int.TryParse(Convert.ToString(value, CultureInfo.InvariantCulture), NumberStyles.Integer, CultureInfo.InvariantCulture, out v);
+			value = 0;
+			object raw;
+			return TryGetJsonValue(json, key, out raw) &&
+				   int.TryParse(Convert.ToString(raw, CultureInfo.InvariantCulture), NumberStyles.Integer, CultureInfo.InvariantCulture, out value);
 		}
 
-		private long TryExtractJsonLong(string j, string k)
+		private long ExtractJsonLong(string json, string key)
 		{
 			object value;
 			long parsed;
-			return TryGetJsonValue(j, k, out value) &&
+			return TryGetJsonValue(json, key, out value) &&
 				   long.TryParse(Convert.ToString(value, CultureInfo.InvariantCulture), NumberStyles.Integer, CultureInfo.InvariantCulture, out parsed)
 				? parsed
 				: 0;
@@ -3371,22 +3371,22 @@ namespace NinjaTrader.NinjaScript.Indicators.GarleVik
 		/// <summary>
 		/// Missing or non-numeric values give 0, which callers read as "no price".
 		/// </summary>
-		private double TryExtractJsonDouble(string j, string k)
+		private double ExtractJsonDouble(string json, string key)
 		{
 			object value;
 			double parsed;
-			return TryGetJsonValue(j, k, out value) &&
+			return TryGetJsonValue(json, key, out value) &&
 				   double.TryParse(Convert.ToString(value, CultureInfo.InvariantCulture), NumberStyles.Any, CultureInfo.InvariantCulture, out parsed)
 				? parsed
 				: 0;
 		}
 		
-		private bool TryExtractJsonBool(string j, string k, out bool value)
+		private bool TryExtractJsonBool(string json, string key, out bool value)
 		{
 			value = false;
 			object raw;
 
-			return TryGetJsonValue(j, k, out raw) &&
+			return TryGetJsonValue(json, key, out raw) &&
 				   bool.TryParse(
 					   Convert.ToString(raw, CultureInfo.InvariantCulture),
 					   out value);
