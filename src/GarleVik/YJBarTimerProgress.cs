@@ -126,7 +126,7 @@ namespace NinjaTrader.NinjaScript.Indicators.GarleVik
             EnsureDx();
             EnsureTextFormat();
 
-            float panelW = Math.Max(0f, (float)ChartPanel.W);
+            float panelW = Math.Max(0f, ChartPanel.W);
             // The width is clamped so the bar plus a margin on both sides fits the panel. A panel
             // too narrow for this skips drawing.
             float widthF = Math.Max(0f, Math.Min(WidthPx, panelW - (2f * MarginPx)));
@@ -140,15 +140,15 @@ namespace NinjaTrader.NinjaScript.Indicators.GarleVik
             borderBrush.Color = FromWpf(BorderBrush);
             textBrush.Color = FromWpf(TextBrush);
 
-            var rr = new SharpDX.Direct2D1.RoundedRectangle
+            var backgroundRect = new SharpDX.Direct2D1.RoundedRectangle
             {
                 Rect = new SharpDX.RectangleF(x, y, widthF, heightF),
                 RadiusX = RadiusPx,
                 RadiusY = RadiusPx
             };
 
-            RenderTarget.FillRoundedRectangle(rr, bgBrush);
-            RenderTarget.DrawRoundedRectangle(rr, borderBrush, 1f);
+            RenderTarget.FillRoundedRectangle(backgroundRect, bgBrush);
+            RenderTarget.DrawRoundedRectangle(backgroundRect, borderBrush, 1f);
 
             float fillAlpha;
             float textAlpha;
@@ -160,13 +160,13 @@ namespace NinjaTrader.NinjaScript.Indicators.GarleVik
             float fillWidth = widthF * (float)(1.0 - progressFraction);
             if (fillWidth > 0.5f)
             {
-                var rr2 = new SharpDX.Direct2D1.RoundedRectangle
+                var fillRect = new SharpDX.Direct2D1.RoundedRectangle
                 {
                     Rect = new SharpDX.RectangleF(x + (widthF - fillWidth), y, fillWidth, heightF),
                     RadiusX = RadiusPx,
                     RadiusY = RadiusPx
                 };
-                RenderTarget.FillRoundedRectangle(rr2, fillBrush);
+                RenderTarget.FillRoundedRectangle(fillRect, fillBrush);
             }
 
             string labelText = FormatCountdown(remainingSeconds);
@@ -275,7 +275,7 @@ namespace NinjaTrader.NinjaScript.Indicators.GarleVik
             // For non-minute periods the bar start is aligned to whole multiples of the period
             // counted from DateTime.MinValue, not from the session open. For example, 30-second
             // bars at 10:15:47 give 10:15:30.
-            long ticks = TimeSpan.TicksPerSecond * (long)secondsPerBar;
+            long ticks = TimeSpan.TicksPerSecond * secondsPerBar;
             return new DateTime((now.Ticks / ticks) * ticks, now.Kind);
         }
 

@@ -943,14 +943,14 @@ namespace NinjaTrader.NinjaScript.Indicators.GarleVik
                 using (TextLayout textLayout = new TextLayout(NinjaTrader.Core.Globals.DirectWriteFactory, info.Text, labelTextFormatDx, chartWidth, labelTextFormatDx.FontSize + 4))
                 {
                     var verticalPixel = chartScale.GetYByValue(priceEntry.Key);
-                    float size = textLayout.Metrics.Height + 6;
-                    float textSize = textLayout.Metrics.Width + 8;
-                    int topGap = info.Priority == 1 ? EntryGapWidth : StopTargetGapWidth;
+                    float labelHeight = textLayout.Metrics.Height + 6;
+                    float labelWidth = textLayout.Metrics.Width + 8;
+                    int gapWidth = info.Priority == 1 ? EntryGapWidth : StopTargetGapWidth;
                     // Labels are right-aligned: panel right edge, minus the order bar, minus the
                     // label width, minus the configured gap. Example: panel 0..1000, bar 20%,
                     // label 150 and gap 300 start at 1000 - 200 - 150 - 300 = 350.
-                    float orderStartX = chartX + chartWidth - chartWidth * (barMargin / 100f) - textSize - topGap;
-                    RectangleF rectangle1 = new RectangleF(orderStartX, verticalPixel - size / 2, textSize, size);
+                    float orderStartX = chartX + chartWidth - chartWidth * (barMargin / 100f) - labelWidth - gapWidth;
+                    RectangleF labelRect = new RectangleF(orderStartX, verticalPixel - labelHeight / 2, labelWidth, labelHeight);
 
                     SharpDX.Direct2D1.Brush fillBrushDx;
                     switch (info.LabelType)
@@ -964,10 +964,10 @@ namespace NinjaTrader.NinjaScript.Indicators.GarleVik
                         default: fillBrushDx = borderBrushDx; break;
                     }
 
-                    RenderTarget.FillRectangle(rectangle1, fillBrushDx);
-                    RenderTarget.DrawRectangle(rectangle1, borderBrushDx, 1);
+                    RenderTarget.FillRectangle(labelRect, fillBrushDx);
+                    RenderTarget.DrawRectangle(labelRect, borderBrushDx, 1);
                     RenderTarget.DrawTextLayout(new Vector2(orderStartX + 4, verticalPixel - textLayout.Metrics.Height / 2), textLayout, textBrushDx, DrawTextOptions.NoSnap);
-                    RenderTarget.DrawLine(new Vector2(rectangle1.Right, verticalPixel), new Vector2(chartX + chartWidth, verticalPixel), borderBrushDx);
+                    RenderTarget.DrawLine(new Vector2(labelRect.Right, verticalPixel), new Vector2(chartX + chartWidth, verticalPixel), borderBrushDx);
                 }
             }
         }
