@@ -36,13 +36,13 @@ namespace NinjaTrader.NinjaScript.Indicators.GarleVik
         /// One state slot per zone: index 0 is zone 1, 1 is zone 2, 2 is zone 3. The slots are only
         /// created in DataLoaded, so they are null until then.
         /// </summary>
-        private readonly RangeState[] st = new RangeState[3];
+        private readonly RangeState[] zoneStates = new RangeState[3];
 
-        // ===== Horas normalizadas a HMS (HHmmss) al iniciar (SIN Time) =====
-        private int startTime1Hms = -1, endTime1Hms = -1;
+        // ===== Horas normalizadas a HMS (HHmmss) al iniciar =====
         /// <summary>
         /// A value of -1 means the time string did not parse, and OnBarUpdate then skips that zone.
         /// </summary>
+        private int startTime1Hms = -1, endTime1Hms = -1;
         private int startTime2Hms = -1, endTime2Hms = -1;
         private int startTime3Hms = -1, endTime3Hms = -1;
 
@@ -71,7 +71,7 @@ namespace NinjaTrader.NinjaScript.Indicators.GarleVik
 
                 SerialKey = string.Empty;
 
-                // Reglas de horario (UTC_Offset) — SIMPLIFICADO
+                // Reglas de horario (UTC_Offset)
                 UtcOffset = -5.0;
 
                 EnableZone1 = true;
@@ -119,7 +119,7 @@ namespace NinjaTrader.NinjaScript.Indicators.GarleVik
                 if (!licenseOk) return;
 
                 for (int i = 0; i < 3; i++)
-                    st[i] = new RangeState();
+                    zoneStates[i] = new RangeState();
 
                 startTime1Hms = ParseTimeToHms(StartTime1Str);
                 endTime1Hms   = ParseTimeToHms(EndTime1Str);
@@ -174,8 +174,8 @@ namespace NinjaTrader.NinjaScript.Indicators.GarleVik
                 // instead of stretching an old one.
                 if (!IsZoneEnabled(i))
                 {
-                    if (st[i].active)
-                        ResetState(st[i]);
+                    if (zoneStates[i].active)
+                        ResetState(zoneStates[i]);
                     continue;
                 }
 
@@ -190,13 +190,13 @@ namespace NinjaTrader.NinjaScript.Indicators.GarleVik
                 // After the bar leaves the window, the box is drawn one last time with its right
                 // edge at endDT and the state is cleared. If nowDT has not reached endDT yet, the
                 // state is kept.
-                if (st[i].active && !inTime)
+                if (zoneStates[i].active && !inTime)
                 {
-                    if (!st[i].completed && nowDT >= st[i].endDT)
+                    if (!zoneStates[i].completed && nowDT >= zoneStates[i].endDT)
                     {
-                        st[i].completed = true;
-                        DrawZone(i, st[i], st[i].endDT);
-                        ResetState(st[i]);
+                        zoneStates[i].completed = true;
+                        DrawZone(i, zoneStates[i], zoneStates[i].endDT);
+                        ResetState(zoneStates[i]);
                     }
                     continue;
                 }
@@ -209,39 +209,39 @@ namespace NinjaTrader.NinjaScript.Indicators.GarleVik
 
                     // A new session began without any bar falling outside the window, so the old
                     // box is finalised here before its state is replaced.
-                    if (st[i].active && st[i].anchorDate != anchorNow)
+                    if (zoneStates[i].active && zoneStates[i].anchorDate != anchorNow)
                     {
-                        if (nowDT > st[i].endDT)
-                            DrawZone(i, st[i], st[i].endDT);
+                        if (nowDT > zoneStates[i].endDT)
+                            DrawZone(i, zoneStates[i], zoneStates[i].endDT);
 
-                        ResetState(st[i]);
+                        ResetState(zoneStates[i]);
                     }
 
-                    if (!st[i].active)
+                    if (!zoneStates[i].active)
                     {
-                        st[i].active = true;
-                        st[i].completed = false;
+                        zoneStates[i].active = true;
+                        zoneStates[i].completed = false;
 
-                        st[i].anchorDate = anchorNow;
+                        zoneStates[i].anchorDate = anchorNow;
 
-                        st[i].startDT = Compose(anchorNow, s);
+                        zoneStates[i].startDT = Compose(anchorNow, s);
                         // When the end time is not later than the start time, the window ends on
                         // the next day. For example, 18:00 to 02:59 anchored on day D ends at
                         // 02:59 on D+1.
-                        st[i].endDT = (e > s) ? Compose(anchorNow, e) : Compose(anchorNow, e).AddDays(1);
+                        zoneStates[i].endDT = (e > s) ? Compose(anchorNow, e) : Compose(anchorNow, e).AddDays(1);
 
-                        st[i].hi = High[0];
-                        st[i].lo = Low[0];
+                        zoneStates[i].hi = High[0];
+                        zoneStates[i].lo = Low[0];
                     }
                     else
                     {
-                        if (High[0] > st[i].hi) st[i].hi = High[0];
-                        if (Low[0] < st[i].lo) st[i].lo = Low[0];
+                        if (High[0] > zoneStates[i].hi) zoneStates[i].hi = High[0];
+                        if (Low[0] < zoneStates[i].lo) zoneStates[i].lo = Low[0];
                     }
 
                     // The box is redrawn on each update with the current bar time as its right
                     // edge, so it grows while the window is open.
-                    DrawZone(i, st[i], nowDT);
+                    DrawZone(i, zoneStates[i], nowDT);
                 }
             }
         }
@@ -257,7 +257,7 @@ namespace NinjaTrader.NinjaScript.Indicators.GarleVik
             lastProcessedDate = nowDT.Date;
 
             for (int i = 0; i < 3; i++)
-                ResetState(st[i]);
+                ResetState(zoneStates[i]);
         }
 
         private void ResetState(RangeState rs)
@@ -428,11 +428,11 @@ namespace NinjaTrader.NinjaScript.Indicators.GarleVik
         public double UtcOffset { get; set; }
 
         // ==== Vistos por XML (ocultos en UI) ====
-        [Browsable(false)] public bool EnableZone1 { get; set; }
         /// <summary>
         /// These are hidden from the property grid but are still public, so they are kept in saved
         /// settings.
         /// </summary>
+        [Browsable(false)] public bool EnableZone1 { get; set; }
         [Browsable(false)] public bool EnableZone2 { get; set; }
         [Browsable(false)] public bool EnableZone3 { get; set; }
 
@@ -452,13 +452,13 @@ namespace NinjaTrader.NinjaScript.Indicators.GarleVik
         [Browsable(false)] public int Opacity { get; set; }
         [Browsable(false)] public bool ShowLabels { get; set; }
 
-        // Brushes por XML (ocultos en UI)
-        [XmlIgnore]
-        [Browsable(false)] public System.Windows.Media.Brush Zone1Brush { get; set; }
+        // Brushes (ocultos en UI)
         /// <summary>
         /// These brushes are excluded from XML serialization. Their values come only from the
         /// defaults set in SetDefaults.
         /// </summary>
+        [XmlIgnore]
+        [Browsable(false)] public System.Windows.Media.Brush Zone1Brush { get; set; }
         [XmlIgnore]
         [Browsable(false)] public System.Windows.Media.Brush Zone1Outline { get; set; }
         [XmlIgnore]

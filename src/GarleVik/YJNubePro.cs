@@ -13,17 +13,16 @@ using NinjaTrader.NinjaScript.DrawingTools;
 
 namespace NinjaTrader.NinjaScript.Indicators.GarleVik
 {
-    // Indicador independiente (NO es wrapper)
     public class YJNubePro : Indicator
     {
         // ---- Serial
         private bool licenseOk = false;
 
         // ---- MAs
-        private IndicatorBase maFast;
         /// <summary>
         /// These are created in DataLoaded as either SMA or EMA, depending on MAType.
         /// </summary>
+        private IndicatorBase maFast;
         private IndicatorBase maSlow;
 
         // Estado de cruce: 1=bull (F>S), -1=bear (F<S), 0=sin estado todavía
@@ -89,7 +88,7 @@ namespace NinjaTrader.NinjaScript.Indicators.GarleVik
             {
                 if (!licenseOk) return;
 
-                // Normalizar MAType (sin tocar el nombre de la propiedad)
+                // Normalizar MAType
                 string mt = (MAType ?? string.Empty).Trim().ToUpperInvariant();
 
                 // An invalid type clears licenseOk, which reuses the same early return to stop all
@@ -263,12 +262,12 @@ namespace NinjaTrader.NinjaScript.Indicators.GarleVik
                     byte a = byte.Parse(s.Substring(0, 2), NumberStyles.HexNumber);
                     byte r = byte.Parse(s.Substring(2, 2), NumberStyles.HexNumber);
                     byte g = byte.Parse(s.Substring(4, 2), NumberStyles.HexNumber);
-                    byte bB = byte.Parse(s.Substring(6, 2), NumberStyles.HexNumber);
+                    byte b = byte.Parse(s.Substring(6, 2), NumberStyles.HexNumber);
 
-                    var sb = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(a, r, g, bB));
+                    var brush = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(a, r, g, b));
                     // A frozen brush can be shared across threads.
-                    sb.Freeze();
-                    return sb;
+                    brush.Freeze();
+                    return brush;
                 }
 
                 // Otros formatos (p. ej. nombres de color)
